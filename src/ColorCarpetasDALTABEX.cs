@@ -559,4 +559,119 @@ public class Boton : Control {
     }
 }
 
+// Panel con título de dibujo propio: la caja de grupo nativa no toma los colores del tema.
+public class Grupo : Control {
+    public string Titulo;
+    public Tema Tema;
+
+    public Grupo() {
+        SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
+                 ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+    }
+
+    protected override void OnPaint(PaintEventArgs e) {
+        if (Tema == null) return;
+        Graphics g = e.Graphics;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        g.Clear(BackColor);
+        RectangleF rect = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
+        using (GraphicsPath path = GeneradorIconos.Redondeado(rect, Tema.P(8)))
+        using (SolidBrush b = new SolidBrush(Tema.Paneles))
+        using (Pen p = new Pen(Tema.Bordes)) {
+            g.FillPath(b, path);
+            g.DrawPath(p, path);
+        }
+        if (!string.IsNullOrEmpty(Titulo))
+            TextRenderer.DrawText(g, Titulo, Tema.FuenteNegrita, new Point(Tema.P(12), Tema.P(8)), Tema.AcentoTexto);
+    }
+}
+
+// Lista de colores de dibujo propio: cada fila con su muestra, el nombre y el código.
+public class ListaColores : ListBox {
+    public List<ColorCarpeta> Colores;
+    public Tema Tema;
+
+    public ListaColores() {
+        DrawMode = DrawMode.OwnerDrawFixed;
+        BorderStyle = BorderStyle.None;
+        IntegralHeight = false;
+    }
+
+    protected override void OnDrawItem(DrawItemEventArgs e) {
+        // The items are only the ids; what each row shows is read from Colores.
+        if (Tema == null || Colores == null || e.Index < 0 || e.Index >= Colores.Count) return;
+        ColorCarpeta c = Colores[e.Index];
+        Graphics g = e.Graphics;
+        Rectangle r = e.Bounds;
+        bool elegido = (e.State & DrawItemState.Selected) != 0;
+        using (SolidBrush fondo = new SolidBrush(elegido ? Tema.FondoDesplegado : Tema.Campos)) g.FillRectangle(fondo, r);
+        if (elegido) {
+            using (SolidBrush marca = new SolidBrush(Tema.Acento)) g.FillRectangle(marca, r.X, r.Y, Tema.P(3), r.Height);
+        }
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        int lado = r.Height - Tema.P(14);
+        RectangleF muestra = new RectangleF(r.X + Tema.P(12), r.Y + (r.Height - lado) / 2f, lado, lado);
+        using (GraphicsPath path = GeneradorIconos.Redondeado(muestra, Tema.P(4)))
+        using (SolidBrush b = new SolidBrush(c.ComoColor()))
+        using (Pen p = new Pen(Color.FromArgb(120, Tema.Texto))) {
+            g.FillPath(b, path);
+            g.DrawPath(p, path);
+        }
+        int x = (int)muestra.Right + Tema.P(10);
+        int anchoHex = TextRenderer.MeasureText(c.Hex ?? "", Tema.FuentePequena).Width + Tema.P(8);
+        TextRenderer.DrawText(g, c.Nombre ?? "", Tema.Fuente, new Rectangle(x, r.Y, r.Right - x - anchoHex, r.Height), Tema.Texto,
+                              TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+        TextRenderer.DrawText(g, c.Hex ?? "", Tema.FuentePequena, new Rectangle(r.Right - anchoHex, r.Y, anchoHex - Tema.P(4), r.Height),
+                              Tema.TextoSecundario, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+    }
+}
+
+// Marco redondeado de dibujo propio para un TextBox o ComboBox sin borde.
+public class MarcoCampo : Control {
+    public Tema Tema;
+
+    private readonly Control campo;
+    private bool error;
+
+    public MarcoCampo(Control campo) {
+        SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
+                 ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+        this.campo = campo;
+        Controls.Add(campo);
+        campo.GotFocus += delegate { Invalidate(); };
+        campo.LostFocus += delegate { Invalidate(); };
+    }
+
+    // Red frame for the invalid #RRGGBB that CambioHex flags and Guardar refuses.
+    public bool Error {
+        get { return error; }
+        set { if (error != value) { error = value; Invalidate(); } }
+    }
+
+    // Layout runs on every resize of the frame and whenever the field changes size, as with a
+    // new font, so the field stays centred.
+    protected override void OnLayout(LayoutEventArgs e) {
+        base.OnLayout(e);
+        int pad = Tema != null ? Tema.P(8) : 8;
+        campo.SetBounds(pad, (Height - campo.Height) / 2, Math.Max(0, Width - 2 * pad), campo.Height);
+    }
+
+    protected override void OnPaint(PaintEventArgs e) {
+        if (Tema == null) return;
+        Graphics g = e.Graphics;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        g.Clear(Parent != null ? Parent.BackColor : Tema.Fondo);
+        bool foco = campo.ContainsFocus;
+        Color borde = error ? Color.FromArgb(229, 57, 53) : foco ? Tema.AcentoTexto : Tema.Bordes;
+        float borde_px = (error || foco) ? 2f : 1f;
+        RectangleF rect = new RectangleF(borde_px / 2f, borde_px / 2f, Width - borde_px - 0.5f, Height - borde_px - 0.5f);
+        using (GraphicsPath path = GeneradorIconos.Redondeado(rect, Tema.P(6)))
+        using (SolidBrush b = new SolidBrush(Tema.Campos))
+        using (Pen p = new Pen(borde, borde_px)) {
+            g.FillPath(b, path);
+            g.DrawPath(p, path);
+        }
+    }
+}
+
 } // namespace ColorCarpetasDALTABEX
