@@ -618,10 +618,10 @@ public class ListaColores : ListBox {
             g.DrawPath(p, path);
         }
         int x = (int)muestra.Right + Tema.P(10);
-        int anchoHex = TextRenderer.MeasureText(c.Hex ?? "", Tema.FuentePequena).Width + Tema.P(8);
-        TextRenderer.DrawText(g, c.Nombre ?? "", Tema.Fuente, new Rectangle(x, r.Y, r.Right - x - anchoHex, r.Height), Tema.Texto,
+        int anchoHex = TextRenderer.MeasureText(c.Hex, Tema.FuentePequena).Width + Tema.P(8);
+        TextRenderer.DrawText(g, c.Nombre, Tema.Fuente, new Rectangle(x, r.Y, r.Right - x - anchoHex, r.Height), Tema.Texto,
                               TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
-        TextRenderer.DrawText(g, c.Hex ?? "", Tema.FuentePequena, new Rectangle(r.Right - anchoHex, r.Y, anchoHex - Tema.P(4), r.Height),
+        TextRenderer.DrawText(g, c.Hex, Tema.FuentePequena, new Rectangle(r.Right - anchoHex, r.Y, anchoHex - Tema.P(4), r.Height),
                               Tema.TextoSecundario, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
     }
 }
