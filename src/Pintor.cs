@@ -276,9 +276,9 @@ namespace ColorCarpetasDALTABEX
         {
             SHChangeNotify(SHCNE_UPDATEITEM, SHCNF_PATHW | SHCNF_FLUSHNOWAIT, carpeta, IntPtr.Zero);
             SHChangeNotify(SHCNE_ATTRIBUTES, SHCNF_PATHW | SHCNF_FLUSHNOWAIT, carpeta, IntPtr.Zero);
-            string padre = Path.GetDirectoryName(carpeta);
+            string padre = Path.GetDirectoryName(carpeta.TrimEnd('\\'));
             // The parent is refreshed too, because Explorer shows the folder icon in the parent's
-            // listing.
+            // listing. A trailing backslash is trimmed first, or the folder itself would count as it.
             if (!string.IsNullOrEmpty(padre))
                 SHChangeNotify(SHCNE_UPDATEDIR, SHCNF_PATHW | SHCNF_FLUSHNOWAIT, padre, IntPtr.Zero);
         }
