@@ -5,10 +5,8 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using System.Runtime.Versioning;
 using System.Text;
 using System.Windows.Forms;
-using System.Linq;
 using System.Xml;
 
 namespace ColorCarpetasDALTABEX {
