@@ -50,9 +50,9 @@ namespace ColorCarpetasDALTABEX
             if (cantidad < 0f) cantidad = 0f;
             if (cantidad > 1f) cantidad = 1f;
             return Color.FromArgb(
-                (int)Math.Round((double)(a.R + (b.R - a.R) * cantidad)),
-                (int)Math.Round((double)(a.G + (b.G - a.G) * cantidad)),
-                (int)Math.Round((double)(a.B + (b.B - a.B) * cantidad)));
+                (int)Math.Round(a.R + (b.R - a.R) * cantidad),
+                (int)Math.Round(a.G + (b.G - a.G) * cantidad),
+                (int)Math.Round(a.B + (b.B - a.B) * cantidad));
         }
 
         public static double Luminancia(Color c)
