@@ -41,7 +41,7 @@ public class AcercaDe : Form {
         titulo.Location = new Point(margen + P(80), y + P(6));
         Controls.Add(titulo);
 
-        Label version = Etiqueta("Versión 1.0.1", tema.Fuente, tema.TextoSecundario, util - P(80));
+        Label version = Etiqueta("Versión " + Producto.Version, tema.Fuente, tema.TextoSecundario, util - P(80));
         version.Location = new Point(margen + P(80), titulo.Bottom + P(4));
         Controls.Add(version);
 

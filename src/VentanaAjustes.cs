@@ -92,7 +92,7 @@ namespace ColorCarpetasDALTABEX
             // Cabecera.
             cabecera = new Panel();
             lblTitulo = NuevaEtiqueta("Color Carpetas DALTABEX");
-            lblVersion = NuevaEtiqueta("v1.0.1");
+            lblVersion = NuevaEtiqueta("v" + Producto.Version);
             lblEstado = NuevaEtiqueta("");
             btnGuardar = NuevoBoton("Guardar", TipoBoton.Guardar);
             btnGuardar.Click += delegate(object o, EventArgs e) { Guardar(); };
