@@ -91,7 +91,7 @@ namespace ColorCarpetasDALTABEX
             // If our section already exists, the folder is being repainted. The original icon and
             // system flag are already saved and must not be overwritten with our own values.
             bool yaEramosNosotros = ini.TieneSeccion(SeccionPropia);
-            string icono0 = ini.Leer(SeccionWindows, "IconResource");
+            string iconoAnterior = ini.Leer(SeccionWindows, "IconResource");
             bool eraDeSistema = (File.GetAttributes(carpeta) & FileAttributes.System) != 0;
 
             // Si la carpeta no estaba ya pintada se guarda el icono que tenía, para
@@ -99,7 +99,7 @@ namespace ColorCarpetasDALTABEX
             ini.Escribir(SeccionWindows, "IconResource", icono + ",0");
             if (!yaEramosNosotros)
             {
-                if (icono0 != null) ini.Escribir(SeccionPropia, "IconoAnterior", icono0);
+                if (iconoAnterior != null) ini.Escribir(SeccionPropia, "IconoAnterior", iconoAnterior);
                 // "1" means this program added the System attribute, so Quitar removes it. "0"
                 // means it was already there and stays.
                 ini.Escribir(SeccionPropia, "SistemaPuesto", eraDeSistema ? "0" : "1");
@@ -150,10 +150,10 @@ namespace ColorCarpetasDALTABEX
             bool habiaIconoNuestro = Directory.GetFiles(carpeta, PrefijoIcono + "*.ico").Length > 0;
             if (!ini.TieneSeccion(SeccionPropia) && !habiaIconoNuestro) return false;
 
-            string icono0 = ini.Leer(SeccionPropia, "IconoAnterior");
-            bool eraDeSistema = ini.Leer(SeccionPropia, "SistemaPuesto") == "1";
+            string iconoAnterior = ini.Leer(SeccionPropia, "IconoAnterior");
+            bool sistemaPuesto = ini.Leer(SeccionPropia, "SistemaPuesto") == "1";
 
-            if (icono0 != null) ini.Escribir(SeccionWindows, "IconResource", icono0);
+            if (iconoAnterior != null) ini.Escribir(SeccionWindows, "IconResource", iconoAnterior);
             else
             {
                 string iconoActual = ini.Leer(SeccionWindows, "IconResource");
@@ -175,7 +175,7 @@ namespace ColorCarpetasDALTABEX
             }
             else ini.Guardar(iniPath);
 
-            if (eraDeSistema)
+            if (sistemaPuesto)
             {
                 FileAttributes a = File.GetAttributes(carpeta);
                 File.SetAttributes(carpeta, a & ~FileAttributes.System);
@@ -227,8 +227,8 @@ namespace ColorCarpetasDALTABEX
             // Only absolute drive paths ("X:\...") and UNC paths are accepted. Relative paths
             // would resolve against the working directory.
             bool local = carpeta.Length >= 3 && carpeta[1] == ':' && (carpeta[2] == '\\' || carpeta[2] == '/');
-            bool rede = carpeta.StartsWith(@"\\");
-            if (!local && !rede)
+            bool red = carpeta.StartsWith(@"\\");
+            if (!local && !red)
             {
                 // A bare drive such as "C:" or "C:x" is reported as a drive, not as an invalid
                 // path.
